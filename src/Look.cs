@@ -101,7 +101,7 @@ internal static class Look {
         using (GraphicsPath p = Round(r, rad))
         using (SolidBrush b = new SolidBrush(c)) g.FillPath(b, p);
     }
-    public static void Edge(Graphics g, RectangleF r, float rad, Color c, float w) {
+    public static void Edge(Graphics g, RectangleF r, float rad, Color c, float w = 1) {
         using (GraphicsPath p = Round(r, rad))
         using (Pen pen = new Pen(c, w)) g.DrawPath(pen, p);
     }
