@@ -66,8 +66,8 @@ class Engine {
     Dictionary<string, object> state, cache;
 
     public Engine(string game) {
-        // The trailing separator is trimmed so that Game + "\\" works as a prefix test in Full and
-        // GameRunning.
+        // The trailing separator is trimmed so that Game + Path.DirectorySeparatorChar works as a
+        // prefix test in Full and GameRunning.
         Game = Path.GetFullPath(game).TrimEnd('\\', '/');
         StateDir = Path.Combine(Game, "L2UE5", "Saved", "Updater");
         DlDir = Path.Combine(StateDir, "downloads");
@@ -206,9 +206,9 @@ class Engine {
         // segment, before combining.
         if (string.IsNullOrEmpty(rel) || rel.IndexOf(':') >= 0 || rel[0] == '/' || rel[0] == '\\') throw Unsafe();
         foreach (string part in rel.Split('/', '\\')) if (part == "" || part == "." || part == "..") throw Unsafe();
-        string f = Path.GetFullPath(Path.Combine(Game, rel.Replace('/', '\\')));
+        string f = Path.GetFullPath(Path.Combine(Game, rel.Replace('/', Path.DirectorySeparatorChar)));
         // The result must lie inside the game folder and outside the updater's own state folder.
-        if (!f.StartsWith(Game + "\\", StringComparison.OrdinalIgnoreCase) || f.StartsWith(StateDir, StringComparison.OrdinalIgnoreCase)) throw Unsafe();
+        if (!f.StartsWith(Game + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || f.StartsWith(StateDir, StringComparison.OrdinalIgnoreCase)) throw Unsafe();
         return f;
     }
 
@@ -332,7 +332,7 @@ class Engine {
     public bool GameRunning() {
         foreach (string name in new string[] { "L2UE5", "TorreVan" })
             foreach (Process p in Process.GetProcessesByName(name))
-                using (p) try { if (p.MainModule.FileName.StartsWith(Game + "\\", StringComparison.OrdinalIgnoreCase)) return true; } catch { }
+                using (p) try { if (p.MainModule.FileName.StartsWith(Game + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return true; } catch { }
         return false;
     }
 
