@@ -158,14 +158,16 @@ public class Jobs : IDisposable
         two["L2UE5/x"] = B("2");
         two["L2UE5/twin.txt"] = B("twin");
         two["L2UE5/Sub/twin.txt"] = B("twin");
+        two["L2UE5/Copy.ini"] = one["L2UE5/Config/Game.ini"];
         var r = Auto(game, Serve(Release(2, ",\"delete\":[\"L2UE5/old.txt\"]", two)));
         Assert.Equal(0, r.Code);
         AssertInstalled(game, two);
         Assert.False(File.Exists(Path.Combine(game, "L2UE5", "old.txt")));
         string log = Log(game);
         Assert.Contains("removed L2UE5/old.txt", log);
+        Assert.Contains("copied L2UE5/Copy.ini from the game's own", log);
         Assert.Equal(2, log.Split('\n').Count(l => l.Contains(" downloaded ")));
-        Assert.DoesNotContain("L2UE5/Config/Game.ini", log);
+        Assert.DoesNotContain("updated L2UE5/Config/Game.ini", log);
     }
 
     [Fact]
@@ -217,24 +219,31 @@ public class Jobs : IDisposable
         File.Copy(ExeTwo, Path.Combine(release, "IxleRa.exe"));
         string url = Serve(release), game = Dir("game"), me = Path.Combine(game, "IxleRa.exe");
         File.Copy(Exe, me);
+        Assert.Equal(0, Run(me, "/auto", "/url", url, "/noself").Code);
+        Assert.Equal(File.ReadAllBytes(Exe), File.ReadAllBytes(me));
         var r = Run(me, "/auto", "/url", url);
         Assert.Equal(0, r.Code);
         Assert.Contains("up to date: version 3", r.Out);
         Assert.Equal(File.ReadAllBytes(ExeTwo), File.ReadAllBytes(me));
-        Assert.Contains("start: updater 2, installed 0", Log(game));
+        Assert.Contains("start: updater 2, installed 3", Log(game));
         Assert.Empty(Directory.GetFiles(game, "*.old"));
     }
 
     [Fact]
     public void AnotherNameCopiesOverAnOlderUpdaterAndHandsOver()
     {
-        string dir = Dir("download"), home = Path.Combine(dir, "IxleRa.exe"), other = Dir("other");
+        string dir = Dir("download"), home = Path.Combine(dir, "IxleRa.exe"), named = Path.Combine(dir, "L2TallelioUpdater.exe");
+        string other = Dir("other"), game = Dir("game");
         File.Copy(Exe, home);
-        File.Copy(ExeTwo, Path.Combine(dir, "L2TallelioUpdater.exe"));
+        File.Copy(ExeTwo, named);
         File.WriteAllText(Path.Combine(other, "notes.txt"), "not a game");
-        Assert.Equal(9, Run(Path.Combine(dir, "L2TallelioUpdater.exe"), "/auto", "/folder", other).Code);
+        Assert.Equal(9, Run(named, "/auto", "/folder", other).Code);
         Assert.Equal(File.ReadAllBytes(ExeTwo), File.ReadAllBytes(home));
         Assert.Empty(Directory.GetFiles(dir, "*.old"));
+        File.Copy(Exe, named, true);
+        Assert.Equal(0, Run(named, "/auto", "/folder", game, "/url", Serve(Release(3, "", Game("a")))).Code);
+        Assert.Equal(File.ReadAllBytes(ExeTwo), File.ReadAllBytes(home));
+        Assert.Contains("start: updater 2", Log(game));
     }
 
     [Fact]
@@ -291,6 +300,10 @@ public class Jobs : IDisposable
         Serve(Release(1, "", Game("a")));
         File.Delete(Directory.GetFiles(Path.Combine(site, "blobs"))[0]);
         Assert.Equal(7, Auto(Dir("missing"), url, "/tries", "1").Code);
+        Serve(Release(1, "", Game("a")));
+        string blob = Directory.GetFiles(Path.Combine(site, "blobs"))[0];
+        File.WriteAllBytes(blob, new byte[new FileInfo(blob).Length]);
+        Assert.Contains("A downloaded file failed its check twice.", Auto(Dir("corrupt"), url).Out);
         Serve(Release(1, ",\"format\":2", Game("b")));
         Assert.Equal(8, Auto(Dir("format"), url).Code);
         string other = Dir("other");
