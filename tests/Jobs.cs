@@ -203,7 +203,7 @@ public class Jobs : IDisposable
         string sha;
         using (var h = SHA256.Create())
         {
-            sha = string.Concat(h.ComputeHash(big).Select(x => x.ToString("x2")));
+            sha = Engine.Hex(h.ComputeHash(big));
         }
         string part = Path.Combine(Directory.CreateDirectory(Path.Combine(game, "L2UE5", "Saved", "Updater", "downloads")).FullName, sha + ".part");
         File.WriteAllBytes(part, big.Take(100000).ToArray());
