@@ -121,9 +121,15 @@ public class Jobs : IDisposable
         }
     }
 
+    // The updater's own state folder in a game folder.
+    static string Updater(string game, string name)
+    {
+        return Path.Combine(game, "L2UE5", "Saved", "Updater", name);
+    }
+
     static string Log(string game)
     {
-        string log = File.ReadAllText(Path.Combine(game, "L2UE5", "Saved", "Updater", "updater.log"));
+        string log = File.ReadAllText(Updater(game, "updater.log"));
         return log.Substring(log.LastIndexOf(" start: "));
     }
 
@@ -205,7 +211,7 @@ public class Jobs : IDisposable
         {
             sha = Engine.Hex(h.ComputeHash(big));
         }
-        string part = Path.Combine(Directory.CreateDirectory(Path.Combine(game, "L2UE5", "Saved", "Updater", "downloads")).FullName, sha + ".part");
+        string part = Path.Combine(Directory.CreateDirectory(Updater(game, "downloads")).FullName, sha + ".part");
         File.WriteAllBytes(part, big.Take(100000).ToArray());
         Assert.Equal(0, Auto(game, url).Code);
         Assert.Contains("continuing L2UE5/big.bin at 100000 bytes", Log(game));
@@ -252,7 +258,7 @@ public class Jobs : IDisposable
         string moved = url.Replace("manifest.json", "moved/manifest.json"), game = Dir("game");
         UpdateServer.Publish(Release(4, "", Game("b")), Path.Combine(site, "moved"));
         Assert.Equal(0, Auto(game, Serve(Release(3, ",\"manifestUrl\":\"" + moved + "\"", Game("a")))).Code);
-        Assert.Contains(moved, File.ReadAllText(Path.Combine(game, "L2UE5", "Saved", "Updater", "state.json")).Replace("\\/", "/"));
+        Assert.Contains(moved, File.ReadAllText(Updater(game, "state.json")).Replace("\\/", "/"));
         var r = Run(Exe, "/auto", "/folder", game);
         Assert.Equal(0, r.Code);
         Assert.Contains("up to date: version 4", r.Out);
@@ -351,7 +357,8 @@ public class Jobs : IDisposable
     [Fact]
     public void OldCopiesGoTheLogRotatesAndACrashIsWritten()
     {
-        string game = Dir("game"), me = Path.Combine(game, "IxleRa.exe"), log = Path.Combine(Dir("game/L2UE5/Saved/Updater"), "updater.log");
+        string game = Dir("game"), me = Path.Combine(game, "IxleRa.exe"), log = Updater(game, "updater.log");
+        Directory.CreateDirectory(Path.GetDirectoryName(log));
         File.Copy(Exe, me);
         File.WriteAllText(me + ".1.old", "old");
         File.WriteAllText(log, new string('x', (1 << 20) + 1));
