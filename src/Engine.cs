@@ -422,8 +422,9 @@ class Engine {
         int[] wait = new int[] { 1, 2, 4, 8, 15, 15 };
         for (int attempt = 1; ; attempt++) {
             long have = File.Exists(part) ? new FileInfo(part).Length : 0;
-            // A partial file longer than expected cannot be resumed and is dropped.
-            if (have > expected) { File.Delete(part); sent -= have; have = 0; }
+            // A partial file longer than expected cannot be resumed and is dropped. Download
+            // counts a leftover one as the whole blob, so the blob's size comes off the count.
+            if (have > expected) { File.Delete(part); sent -= expected; have = 0; }
             if (have == expected) return;
             try {
                 HttpWebRequest q = Req(url);
