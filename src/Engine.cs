@@ -154,7 +154,7 @@ class Engine {
         return f;
     }
 
-    static UpdateFail Unsafe() { return new UpdateFail(5, "The update failed its safety check.", "Nothing was changed. Try again later, or tell Robin."); }
+    static UpdateFail Unsafe() { return new UpdateFail(Codes.Safety, "The update failed its safety check.", "Nothing was changed. Try again later, or tell Robin."); }
 
     Release FetchRelease() {
         byte[] data = null, sig = null;
@@ -169,7 +169,7 @@ class Engine {
                 try { sig = Convert.FromBase64String(Encoding.ASCII.GetString(GetBytes(Url + ".sig")).Trim()); } catch (FormatException) { }
             } catch (WebException e) {
                 Log("manifest: " + e.Message);
-                if (tries >= 3) throw new UpdateFail(2, "Could not reach the update server.", "Check your internet connection, then press Try again. You can still play your current version.");
+                if (tries >= 3) throw new UpdateFail(Codes.Offline, "Could not reach the update server.", "Check your internet connection, then press Try again. You can still play your current version.");
                 Thread.Sleep(2000);
                 continue;
             }
@@ -233,7 +233,7 @@ class Engine {
             // game is up to date.
             return Download(new List<FileEntry> { Rel.Updater })[Rel.Updater.Sha];
         }
-        if (Rel.Format > Format) throw new UpdateFail(8, "This updater is too old.", "Ask Robin for the new " + Program.Name + ".exe.");
+        if (Rel.Format > Format) throw new UpdateFail(Codes.TooOld, "This updater is too old.", "Ask Robin for the new " + Program.Name + ".exe.");
 
         List<FileEntry> todo = new List<FileEntry>();
         int n = 0;
@@ -253,7 +253,7 @@ class Engine {
         if (todo.Count > 0 || drop.Count > 0) {
             blobs = Download(todo);
             // The game may run during the download and is checked only right before files change.
-            if (GameRunning()) throw new UpdateFail(3, "Please close the game first.", "Then press Try again.");
+            if (GameRunning()) throw new UpdateFail(Codes.GameOpen, "Please close the game first.", "Then press Try again.");
             Status("Installing update " + Rel.Version + "...", "");
             Progress(0, 0);
             try {
@@ -278,8 +278,8 @@ class Engine {
                 // The low 16 bits are the Win32 error, where 32 and 33 are sharing and lock
                 // violations and 112 and 39 a full disk.
                 int w = System.Runtime.InteropServices.Marshal.GetHRForException(e) & 0xFFFF;
-                if (w == 32 || w == 33) throw new UpdateFail(3, "Please close the game first.", "Then press Try again.");
-                if (w == 112 || w == 39) throw new UpdateFail(4, "Not enough free disk space.", "Free some space, then press Try again.");
+                if (w == 32 || w == 33) throw new UpdateFail(Codes.GameOpen, "Please close the game first.", "Then press Try again.");
+                if (w == 112 || w == 39) throw new UpdateFail(Codes.Disk, "Not enough free disk space.", "Free some space, then press Try again.");
                 throw NoAccess();
             }
         }
@@ -295,7 +295,7 @@ class Engine {
         return null;
     }
 
-    static UpdateFail NoAccess() { return new UpdateFail(6, "Windows did not let the updater change your game files.", "Close the game, or move the game folder out of Program Files, then press Try again."); }
+    static UpdateFail NoAccess() { return new UpdateFail(Codes.Access, "Windows did not let the updater change your game files.", "Close the game, or move the game folder out of Program Files, then press Try again."); }
 
     bool Matches(FileEntry f, bool repair) {
         FileInfo i = new FileInfo(Full(f.Path));
@@ -375,7 +375,7 @@ class Engine {
             // With 300 MiB to fetch and 200 MiB unpacked or copied, plus the 64 MiB margin, 564
             // MiB must be free.
             long free = need + logical + (64L << 20); // the download, the unpacked and duplicate files, and a margin
-            if (drive.AvailableFreeSpace < free) throw new UpdateFail(4, "Not enough free disk space.", "The update needs " + Size(free - drive.AvailableFreeSpace) + " more on drive " + drive.Name.TrimEnd('\\') + ". Free some space, then press Try again.");
+            if (drive.AvailableFreeSpace < free) throw new UpdateFail(Codes.Disk, "Not enough free disk space.", "The update needs " + Size(free - drive.AvailableFreeSpace) + " more on drive " + drive.Name.TrimEnd('\\') + ". Free some space, then press Try again.");
         } catch (ArgumentException) { }
         if (need > 0) Status(Installed == 0 ? "Downloading the game..." : "Downloading update " + Rel.Version + "...", "");
         Progress(sent, sentTotal);
@@ -413,7 +413,7 @@ class Engine {
             // again.
             sent -= f.BlobSize;
         }
-        throw new UpdateFail(5, "A downloaded file failed its check twice.", "Nothing was changed. Try again later, or tell Robin.");
+        throw new UpdateFail(Codes.Safety, "A downloaded file failed its check twice.", "Nothing was changed. Try again later, or tell Robin.");
     }
 
     void Fetch(string url, string part, long expected, string name) {
@@ -456,7 +456,7 @@ class Engine {
             } catch (IOException e) { Log("download " + name + ": " + e.Message); }
             // Tries counts the attempts for one blob, and the partial file stays, so Try again
             // resumes it.
-            if (attempt >= Tries) throw new UpdateFail(7, "The download stopped.", "Press Try again: it continues where it stopped.");
+            if (attempt >= Tries) throw new UpdateFail(Codes.Broken, "The download stopped.", "Press Try again: it continues where it stopped.");
             Thread.Sleep(wait[Math.Min(attempt, wait.Length) - 1] * 1000);
         }
     }

@@ -195,7 +195,7 @@ class Launcher : Form
             try { newExe = eng.Run(repair); }
             catch (UpdateFail f) { fail = f; eng.Log("problem: " + f.Message + " " + f.Detail); }
             catch (Exception ex)
-            { eng.Log("error: " + ex); fail = new UpdateFail(1, "Something went wrong.", ex.Message + " Press Try again."); }
+            { eng.Log("error: " + ex); fail = new UpdateFail(Codes.Other, "Something went wrong.", ex.Message + " Press Try again."); }
             Ui(() => Finished(newExe, fail));
         }) { IsBackground = true }.Start();
     }
@@ -208,7 +208,7 @@ class Launcher : Form
             // A non-null result from SelfSwap means the new launcher has taken over, so this one
             // closes. Null falls through to an ordinary failure.
             if (Program.SelfSwap(newExe, args, eng) != null) { Close(); return; }
-            fail = new UpdateFail(1, "Could not update the launcher.", "Press Try again.");
+            fail = new UpdateFail(Codes.Other, "Could not update the launcher.", "Press Try again.");
         }
         if (fail == null)
         {
@@ -221,19 +221,19 @@ class Launcher : Form
             failed = true; failCode = fail.Code; big = fail.Message; small = fail.Detail;
             // Code 2 reads as offline and code 3 as the game running. Every other code is a plain
             // stop.
-            state = fail.Code == 2 ? "OFFLINE" : fail.Code == 3 ? "GAME IS RUNNING" : "STOPPED";
+            state = fail.Code == Codes.Offline ? "OFFLINE" : fail.Code == Codes.GameOpen ? "GAME IS RUNNING" : "STOPPED";
         }
         ShowNews();  // .Rel is set by now, and the server may have what it lacked.
         // This must follow ShowNews, which sets online from whether a release is loaded. An
         // offline failure then wins over a release fetched earlier.
-        if (fail != null && fail.Code == 2) online = false;
+        if (fail != null && fail.Code == Codes.Offline) online = false;
         // With total at 0 the bar takes its fraction from busy and failed: full after success,
         // empty after a failure.
         total = 0;  // an empty bar, not a frozen one, while nothing is running
         // Play needs the game executable on disk. It stays off while the game is reported running
         // (code 3).
         playable = File.Exists(Path.Combine(eng.Game, "L2Tallelio.exe"))
-                   && (fail == null || fail.Code != 3);
+                   && (fail == null || fail.Code != Codes.GameOpen);
         Invalidate();
         if (shot != null) SaveShot(shot, true);
     }
@@ -730,10 +730,10 @@ class Launcher : Form
         }
 
         // ---- server status, then the links.
-        Color ok = failCode == 2 ? Look.Bad : (online ? Look.Good : Look.Dim);
+        Color ok = failCode == Codes.Offline ? Look.Bad : (online ? Look.Good : Look.Dim);
         // This local shadows the field state. The top shows connection status, separate from the
         // phase in the foot.
-        string state = failCode == 2 ? "OFFLINE" : (online ? "ONLINE" : "CONNECTING");
+        string state = failCode == Codes.Offline ? "OFFLINE" : (online ? "ONLINE" : "CONNECTING");
         float sw = Look.Spaced(g, state, fLabel, null, 0, 0, 2.6f);
         const float bk = 2.6f;
         // The label is right-aligned to end 22 px before the minimize button. Look.Spaced with a

@@ -263,8 +263,7 @@ static class Program
             AppDomain.CurrentDomain.UnhandledException += delegate (object s, UnhandledExceptionEventArgs e)
             {
                 Crash(e.ExceptionObject as Exception);
-                // Exit code 1 is Codes.Other.
-                Environment.Exit(1);
+                Environment.Exit(Codes.Other);
             };
         }
         try
@@ -278,7 +277,7 @@ static class Program
             {
                 MessageBox.Show("The launcher stopped: " + e.Message, Program.Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
-            return 1;
+            return Codes.Other;
         }
     }
 
@@ -390,7 +389,7 @@ static class Program
                 // In silent mode, it waits so the script gets the real exit code.
                 if (!silent)
                 {
-                    return 0;
+                    return Codes.Ok;
                 }
                 real.WaitForExit();
                 return real.ExitCode;
@@ -460,7 +459,7 @@ static class Program
         {
             if (silent)
             {
-                return 9;  // no /folder given, nothing saved here, and not a game folder
+                return Codes.NoGame;
             }
             using (var fd = new FolderBrowserDialog())
             {
@@ -469,7 +468,7 @@ static class Program
                 {
                     if (fd.ShowDialog() != DialogResult.OK)
                     {
-                        return 9;
+                        return Codes.NoGame;
                     }
                     // Offers a fresh install instead of just refusing, so someone who has not
                     // installed anything is not dead-ended by the folder they happen to pick.
@@ -514,7 +513,7 @@ static class Program
         if (!silent)
         {
             Application.Run(new Launcher(eng, args, shot, shotMid, Math.Min(3f, scale)));
-            return 0;
+            return Codes.Ok;
         }
 
         try
@@ -525,13 +524,13 @@ static class Program
             if (ready == null)
             {
                 Console.WriteLine("up to date: version " + eng.Installed);
-                return (int)Codes.Ok;
+                return Codes.Ok;
             }
             // A newer updater came down: swap it in and let it carry on.
             var swapped = SelfSwap(ready, args, eng);
             if (swapped == null)
             {
-                return (int)Codes.Other;
+                return Codes.Other;
             }
             // Wait for the new copy and report its exit code.
             swapped.WaitForExit();
@@ -548,7 +547,7 @@ static class Program
         {
             eng.Log("error: " + e);
             Console.WriteLine(e.Message);
-            return (int)Codes.Other;
+            return Codes.Other;
         }
     }
 }
