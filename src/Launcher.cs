@@ -28,7 +28,7 @@ class Launcher : Form
     static readonly Rectangle Bar = new Rectangle(48, 534, 744, 6);
     static readonly Rectangle PlayBox = new Rectangle(840, 496, 232, 80);
     // The whole foot.
-    static readonly Rectangle Foot = new Rectangle(0, 474, 1120, 166);
+    static readonly Rectangle Foot = new Rectangle(0, 474, W, 166);
 
     readonly Engine eng;
     readonly string[] args;
@@ -127,7 +127,7 @@ class Launcher : Form
         float dpi = 96;
         try { using (Graphics g = Graphics.FromHwnd(IntPtr.Zero)) dpi = g.DpiX; } catch { }
         Rectangle wa = Screen.PrimaryScreen.WorkingArea;
-        float fit = Math.Min(wa.Width * 0.94f / 1120f, wa.Height * 0.94f / 640f);
+        float fit = Math.Min(wa.Width * 0.94f / W, wa.Height * 0.94f / H);
         // The scale is the smaller of the display's DPI factor and what fits 94% of the working
         // area, never below 0.6. Example: a 1920 x 1040 working area at 144 DPI fits 1.53, so 1.5
         // is used. A 1366 x 728 area at 96 DPI fits 1.07, so 1.0 is used.
@@ -672,7 +672,7 @@ class Launcher : Form
             }
             using (SolidBrush tagBrush = new SolidBrush(Color.FromArgb(200, Look.Soft)))
                 Look.Spaced(g, "RISE OF DAWN   ·   LINEAGE II", fFoot, tagBrush, 49,
-                            (float)(bounds.Bottom + 9), 3.4f);
+                            bounds.Bottom + 9, 3.4f);
         }
     }
 

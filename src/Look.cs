@@ -118,7 +118,7 @@ internal static class Look {
         using (Bitmap bmp = new Bitmap(w, h, PixelFormat.Format32bppPArgb)) {
             using (Graphics bg = Graphics.FromImage(bmp)) {
                 bg.SmoothingMode = SmoothingMode.AntiAlias;
-                bg.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
+                bg.TextRenderingHint = TextRenderingHint.AntiAlias;
                 bg.ScaleTransform(1f / k, 1f / k);
                 // The translation runs before the scale, so it is given in area units. This puts
                 // the area's corner at bitmap pixel (2,2).

@@ -379,7 +379,7 @@ static class Program
         // The download names this file L2TallelioUpdater.exe. Started under any name other than
         // IxleRa, hand off to the IxleRa.exe beside us, and if it is the older of the two, copy
         // ourselves over it first. There is no reason to go online just to rename a file.
-        if (!forwarded && !System.IO.Path.GetFileNameWithoutExtension(meExe).Equals(Program.Name, System.StringComparison.OrdinalIgnoreCase))
+        if (!forwarded && !Path.GetFileNameWithoutExtension(meExe).Equals(Program.Name, StringComparison.OrdinalIgnoreCase))
         {
             var real = Forward(meExe, me, args);
             // If forwarding fails, we fall through and run under the current name.
