@@ -376,8 +376,8 @@ class Launcher : Form
 
         // Everything from here is in device pixels (fonts and sizes times S), so OnPaint copies
         // the result without scaling.
-        float sc = S, tw = NewsText.Width * sc, ind = 22 * sc, gap = 16 * sc;
-        using (Font body = Look.Sans(15.5f * sc, "SemiLight"), head = Look.Sans(16 * sc, "SemiBold"))
+        float tw = NewsText.Width * S, ind = 22 * S, gap = 16 * S;
+        using (Font body = Look.Sans(15.5f * S, "SemiLight"), head = Look.Sans(16 * S, "SemiBold"))
         using (StringFormat sf = new StringFormat(StringFormat.GenericDefault))
         using (Bitmap tmp = new Bitmap(1, 1))
         using (Graphics m = Graphics.FromImage(tmp))
@@ -391,7 +391,7 @@ class Launcher : Form
             {
                 float yt = y;
                 float th = it.Key != null ? m.MeasureString(it.Key, head, (int)(tw - ind), sf).Height : 0;
-                float yb = y + th + (th > 0 ? 2 * sc : 0);
+                float yb = y + th + (th > 0 ? 2 * S : 0);
                 float bh = m.MeasureString(it.Value, body, (int)(tw - ind), sf).Height;
                 rows.Add(new float[] { yt, th, yb, bh });
                 y = yb + bh + gap;
@@ -415,7 +415,7 @@ class Launcher : Form
                     if (items.Count > 1 || items[i].Key != null)
                         using (GraphicsPath b = new GraphicsPath())
                         {
-                            float qh = 3.6f * sc, qx = 6 * sc;
+                            float qh = 3.6f * S, qx = 6 * S;
                             b.AddPolygon(new PointF[] { new PointF(qx, mid - qh), new PointF(qx + qh, mid),
                                                         new PointF(qx, mid + qh), new PointF(qx - qh, mid) });
                             g.FillPath(neon, b);
@@ -424,8 +424,8 @@ class Launcher : Form
                     // indent.
                     float ind2 = (items.Count > 1 || items[i].Key != null) ? ind : 0;
                     if (items[i].Key != null)
-                        g.DrawString(items[i].Key, head, ink, new RectangleF(ind2, r[0], tw - ind2, r[1] + 4 * sc), sf);
-                    g.DrawString(items[i].Value, body, soft, new RectangleF(ind2, r[2], tw - ind2, r[3] + 4 * sc), sf);
+                        g.DrawString(items[i].Key, head, ink, new RectangleF(ind2, r[0], tw - ind2, r[1] + 4 * S), sf);
+                    g.DrawString(items[i].Value, body, soft, new RectangleF(ind2, r[2], tw - ind2, r[3] + 4 * S), sf);
                 }
             }
         }
