@@ -731,15 +731,14 @@ class Launcher : Form
 
         // ---- server status, then the links.
         Color ok = failCode == Codes.Offline ? Look.Bad : (online ? Look.Good : Look.Dim);
-        // This local shadows the field state. The top shows connection status, separate from the
-        // phase in the foot.
-        string state = failCode == Codes.Offline ? "OFFLINE" : (online ? "ONLINE" : "CONNECTING");
-        float sw = Look.Spaced(g, state, fLabel, null, 0, 0, 2.6f);
+        // The top shows connection status, separate from the phase in the foot.
+        string connection = failCode == Codes.Offline ? "OFFLINE" : (online ? "ONLINE" : "CONNECTING");
+        float sw = Look.Spaced(g, connection, fLabel, null, 0, 0, 2.6f);
         const float bk = 2.6f;
         // The label is right-aligned to end 22 px before the minimize button. Look.Spaced with a
         // null brush only measures.
         float x = MinBox.X - 22 - sw;
-        using (SolidBrush b = new SolidBrush(ok)) Look.Spaced(g, state, fLabel, b, x, 31, bk);
+        using (SolidBrush b = new SolidBrush(ok)) Look.Spaced(g, connection, fLabel, b, x, 31, bk);
         Look.Glow(g, new RectangleF(x - 22, 31, 12, 12), 3, gg =>
         { using (SolidBrush b = new SolidBrush(ok)) gg.FillEllipse(b, x - 19, 34, 7, 7); });
         using (SolidBrush b = new SolidBrush(ok)) g.FillEllipse(b, x - 18, 35, 5, 5);
@@ -826,14 +825,14 @@ class Launcher : Form
             {
                 Note n = hist[i];
                 RectangleF r = new RectangleF(ListBox.X, ListBox.Y + 28 + i * 64, ListBox.Width, 56);
-                string sel = "card" + i;
-                spots[sel] = r;
+                string id = "card" + i;
+                spots[id] = r;
                 bool open = i == selected;
                 Look.Fill(g, r, 9, open ? Color.FromArgb(175, 18, 26, 40)
-                                        : hot == sel ? Color.FromArgb(160, 14, 19, 30)
+                                        : hot == id ? Color.FromArgb(160, 14, 19, 30)
                                         : Color.FromArgb(140, 9, 12, 20));
                 Look.Edge(g, r, 9, open ? Color.FromArgb(90, Look.Neon)
-                                        : Color.FromArgb(hot == sel ? 46 : 24, 255, 255, 255));
+                                        : Color.FromArgb(hot == id ? 46 : 24, 255, 255, 255));
                 if (open)
                 {
                     // the neon rule always belongs to the left side of the open box.
@@ -849,17 +848,17 @@ class Launcher : Form
 
                 // How this update stands against the installed version, beside
                 // the version number.
-                string x = eng.Installed == 0 ? null
+                string tag = eng.Installed == 0 ? null
                          : n.Version == eng.Installed ? "INSTALLED"
                          : n.Version > eng.Installed ? "NEW" : null;
-                if (x != null)
+                if (tag != null)
                 {
-                    Color xc = x == "NEW" ? Look.Gold : Look.Good;
-                    float pw = Look.Spaced(g, x, fFoot, null, 0, 0, 1.6f);
+                    Color tagColor = tag == "NEW" ? Look.Gold : Look.Good;
+                    float pw = Look.Spaced(g, tag, fFoot, null, 0, 0, 1.6f);
                     RectangleF pill = new RectangleF(w1 + 10, r.Y + 9, pw + 12, 17);
-                    Look.Fill(g, pill, 4, Color.FromArgb(34, xc));
-                    using (SolidBrush b = new SolidBrush(xc))
-                        Look.Spaced(g, x, fFoot, b, pill.X + 6, pill.Y + 3, 1.6f);
+                    Look.Fill(g, pill, 4, Color.FromArgb(34, tagColor));
+                    using (SolidBrush b = new SolidBrush(tagColor))
+                        Look.Spaced(g, tag, fFoot, b, pill.X + 6, pill.Y + 3, 1.6f);
                 }
 
                 using (SolidBrush b = new SolidBrush(Look.Dim))
@@ -1098,11 +1097,10 @@ class Launcher : Form
     protected override void OnLoad(EventArgs e)
     {
         base.OnLoad(e);
-        // 33 ms is about 30 frames a second. This local shadows the field clock, which still
-        // supplies the animation time.
-        Timer clock = new Timer { Interval = 33 };
+        // 33 ms is about 30 frames a second. The field clock still supplies the animation time.
+        Timer timer = new Timer { Interval = 33 };
         int n = 0;
-        clock.Tick += (_, _2) =>
+        timer.Tick += (_, _2) =>
         {
             n++;
             // While busy, only the foot strip left of Play is repainted, where the bar and
@@ -1111,6 +1109,6 @@ class Launcher : Form
             if (busy) InvalidateL(new RectangleF(0, 478, PlayBox.X - 8, 88));
             else if (playable && n % 2 == 0) InvalidateL(RectangleF.Inflate(PlayBox, 40, 34));
         };
-        clock.Start();
+        timer.Start();
     }
 }
