@@ -254,7 +254,7 @@ static class Program
         // empty-folder test depend on it.
         Name = ResText("name") ?? Name;
 
-        // The silent check runs here, ahead of Main2's parsing, so the handler covers failures on
+        // The silent check runs here, ahead of Launch's parsing, so the handler covers failures on
         // other threads from the start.
         bool silent = Array.Exists(args, delegate (string x) { string s = x.ToLowerInvariant(); return s == "/auto" || s == "-auto"; });
         if (silent)
@@ -268,7 +268,7 @@ static class Program
         }
         try
         {
-            return Main2(args);
+            return Launch(args);
         }
         catch (Exception e)
         {
@@ -295,7 +295,7 @@ static class Program
         }
     }
 
-    static int Main2(string[] args)
+    static int Launch(string[] args)
     {
         // The |= adds TLS 1.2 to whatever protocols are already enabled, because .NET 4.5 does not
         // turn it on by default.
@@ -365,7 +365,7 @@ static class Program
             }
             else if (s == "/scale" && i + 1 < args.Length)
             {
-                // If parsing fails, scale stays 0. Main2 caps it at 3 when the window is created.
+                // If parsing fails, scale stays 0. Launch caps it at 3 when the window is created.
                 float.TryParse(args[++i], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out scale);
             }
         }
