@@ -794,11 +794,11 @@ class Launcher : Form
         int max = MaxScroll();
         if (max > 0)
         {
-            int total = NewsText.Height + max;
+            int height = NewsText.Height + max;
             // The thumb is proportional to the visible share, at least 28 px. Example: max 368
             // makes 600 in all, so the thumb is 232 * 232 / 600, about 90. At scroll 184 it sits
             // at y 277.
-            float thumb = Math.Max(28, NewsText.Height * NewsText.Height / (float)total);
+            float thumb = Math.Max(28, NewsText.Height * NewsText.Height / (float)height);
             float thumbY = NewsText.Y + (NewsText.Height - thumb) * scroll / max;
             Look.Fill(g, new RectangleF(NewsBox.Right - 12, NewsText.Y, 3, NewsText.Height), 1.5f,
                       Color.FromArgb(26, 255, 255, 255));
